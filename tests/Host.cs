@@ -23,8 +23,9 @@ namespace NewtsKitchen.Tests
         internal static string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg");
 
         // A fresh process whose plug-in is loaded through the chainloader; settings are config
-        // file lines written before the load, and folder keeps an earlier game folder.
-        internal static Plugin Load(bool server = true, string settings = null, string folder = null)
+        // file lines written before the load, folder keeps an earlier game folder, and before
+        // runs just before the load.
+        internal static Plugin Load(bool server = true, string settings = null, string folder = null, System.Action before = null)
         {
             GameHost.Reset();
             Paths.GameRootPath = folder ?? Directory.CreateTempSubdirectory().FullName;
@@ -34,6 +35,7 @@ namespace NewtsKitchen.Tests
                 File.WriteAllText(ConfigFile, settings);
             }
             if (server) GameHost.StartHost(); else GameHost.StartClient();
+            before?.Invoke();
             return (Plugin)Chainloader.LoadPlugins(typeof(Plugin).Assembly).Single();
         }
 
