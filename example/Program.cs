@@ -31,17 +31,18 @@ Interactor interactor = player.master.GetBodyObject().GetComponent<Interactor>()
 void Cook(PickupIndex result, params PickupIndex[] ingredients)
 {
     uint before = player.lunarCoins;
+    int droplets = Object.FindObjectsOfType<PickupDropletController>().Length, lines = Chat.Log.Count;
     Console.WriteLine($"Prompt: {picker.GetContextString(interactor)}");
     picker.OnInteractionBegin(interactor);
     crafting.Pick(result, 1, ingredients);
     crafting.OnConfirmServer();
     Engine.Run(2f);
-    PickupDropletController droplet = Object.FindObjectsOfType<PickupDropletController>().LastOrDefault();
     Console.WriteLine($"Lunar Coins: {before} -> {player.lunarCoins}");
-    Console.WriteLine(droplet
-        ? $"Droplet: {droplet.createPickupInfo.pickup.pickupIndex} at {droplet.transform.position}, velocity {droplet.velocity}"
-        : "Droplet: none");
-    Console.WriteLine($"Chat: {Chat.Log.LastOrDefault()}");
+    foreach (PickupDropletController droplet in Object.FindObjectsOfType<PickupDropletController>().Skip(droplets))
+    {
+        Console.WriteLine($"Droplet: {droplet.createPickupInfo.pickup.pickupIndex} at {droplet.transform.position}, velocity {droplet.velocity}");
+    }
+    Console.WriteLine($"Chat: {(Chat.Log.Count > lines ? Chat.Log.Last() : "none")}");
 }
 
 Cook(new PickupIndex(3), new PickupIndex(0), new PickupIndex(1));
