@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace RoR2.ExpansionManagement
 {
-    public sealed class ExpansionDef : ScriptableObject { }
+    public sealed class ExpansionDef : Object { }
 }
 
 namespace RoR2

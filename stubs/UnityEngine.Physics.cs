@@ -50,7 +50,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public static class Physics
@@ -84,7 +83,7 @@ namespace UnityEngine
                 }
                 if (enter <= exit)
                 {
-                    hits.Add(new RaycastHit { collider = c, point = origin + dir * enter, distance = enter });
+                    hits.Add(new RaycastHit { collider = c, point = origin + dir * enter });
                 }
             }
             return hits.ToArray();

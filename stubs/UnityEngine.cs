@@ -21,7 +21,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => Alive(o);
         public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public override string ToString() => name;
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -55,8 +54,6 @@ namespace UnityEngine
             Engine.Live.Where(g => includeInactive || g.activeInHierarchy)
                 .SelectMany(g => g.components.OfType<T>()).ToArray();
     }
-
-    public class ScriptableObject : Object { }
 
     public sealed class GameObject : Object
     {

@@ -85,30 +85,13 @@ namespace NewtsKitchen.Tests
         }
 
         [Fact]
-        public void LimitScalesWithPlayersAndZeroTurnsItOff()
+        public void ReachedLimitClosesTheKitchenUntilAJoinRaisesItAndZeroTurnsItOff()
         {
             Host.Load(settings: "[Cooking]\nSharedCookLimitPerPlayer = 1\n");
             MealPrepController station = Host.Visit();
             Interactor player = Host.Join(100, 0, 0);
             Host.Cook(station, player, 0);
             Assert.Equal("Grilling Goober: Kitchen Closed (1 cooks used)", Host.Prompt(station, player));
-            Host.Join(0);
-            Assert.Equal(Open(13), Host.Prompt(station, player));
-
-            Host.Load(settings: "[Cooking]\nSharedCookLimitPerPlayer = 0\n[Pricing]\nCostMultiplier = 1\n");
-            station = Host.Visit();
-            player = Host.Join(100, 0, 0, 0, 0, 0);
-            for (int i = 0; i < 4; i++) Host.Cook(station, player, 0);
-            Assert.Equal(80u, Host.User(player).lunarCoins);
-        }
-
-        [Fact]
-        public void ClosedKitchenRefusesMenuConfirmAndCook()
-        {
-            Host.Load(settings: "[Cooking]\nSharedCookLimitPerPlayer = 1\n");
-            MealPrepController station = Host.Visit();
-            Interactor player = Host.Join(100, 0, 0);
-            Host.Cook(station, player, 0);
 
             Assert.False(MenuOpensFor(station, player));
             station.GetComponent<PickupPickerController>().menuOpen = true;
@@ -117,6 +100,15 @@ namespace NewtsKitchen.Tests
             station.BeginCookingServer(player, new[] { new PickupIndex(0) }, new PickupIndex(3), 1);
             Assert.Equal(1, Host.Count(player, 0));
             Assert.Equal(95u, Host.User(player).lunarCoins);
+
+            Host.Join(0);
+            Assert.Equal(Open(13), Host.Prompt(station, player));
+
+            Host.Load(settings: "[Cooking]\nSharedCookLimitPerPlayer = 0\n[Pricing]\nCostMultiplier = 1\n");
+            station = Host.Visit();
+            player = Host.Join(100, 0, 0, 0, 0, 0);
+            for (int i = 0; i < 4; i++) Host.Cook(station, player, 0);
+            Assert.Equal(80u, Host.User(player).lunarCoins);
         }
 
         [Theory]
