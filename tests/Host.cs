@@ -28,7 +28,12 @@ namespace NewtsKitchen.Tests
         internal static Plugin Load(bool server = true, string settings = null, string folder = null, System.Action before = null)
         {
             GameHost.Reset();
-            Paths.GameRootPath = folder ?? Directory.CreateTempSubdirectory().FullName;
+            if (folder == null)
+            {
+                folder = Path.Combine(Path.GetTempPath(), "newtskitchen-tests");
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            }
+            Paths.GameRootPath = folder;
             if (settings != null)
             {
                 Directory.CreateDirectory(Paths.ConfigPath);
