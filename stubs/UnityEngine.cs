@@ -103,7 +103,7 @@ namespace UnityEngine
         }
 
         // Marks a built object as an asset (a prefab): it stays out of the scene and its frames.
-        public GameObject AsAsset()
+        internal GameObject AsAsset()
         {
             foreach (Transform t in GetComponentsInChildren<Transform>(true))
             {
