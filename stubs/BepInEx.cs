@@ -128,11 +128,11 @@ namespace BepInEx.Configuration
         private readonly ConfigFile file;
         private T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description, T value)
             : base(section, key, defaultValue, description)
         {
             this.file = file;
-            value = defaultValue;
+            this.value = value;
         }
 
         internal override object BoxedValue => value;
@@ -177,13 +177,14 @@ namespace BepInEx.Configuration
         // Takes the value that the file holds for the key, when it reads as a T; else the default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-            entries.Add(entry);
+            T value = defaultValue;
             if (read.TryGetValue((section, key), out string text))
             {
-                try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
                 catch (SystemException) { }
             }
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, description, value);
+            entries.Add(entry);
             Save();
             return entry;
         }

@@ -123,6 +123,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.components.OfType<T>().ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        internal Component Copy() => (Component)MemberwiseClone();
     }
 
     public class Behaviour : Component
@@ -208,11 +209,7 @@ namespace UnityEngine
             }
             foreach (Coroutine c in waiting)
             {
-                if (!c.owner || !c.owner.gameObject.activeInHierarchy)
-                {
-                    Coroutines.Remove(c);
-                }
-                else if (Time.time >= c.wakeTime && !c.Advance())
+                if (!c.owner || !c.owner.gameObject.activeInHierarchy || (Time.time >= c.wakeTime && !c.Advance()))
                 {
                     Coroutines.Remove(c);
                 }
@@ -249,7 +246,7 @@ namespace UnityEngine
             foreach (Transform child in go.transform.children.ToList()) DestroyObject(child.gameObject);
             foreach (Component c in go.components.ToList()) DestroyComponent(c);
             go.destroyed = true;
-            go.transform.SetParent(null, true);
+            go.transform.SetParent(null, false);
             Live.Remove(go);
         }
 
@@ -274,25 +271,21 @@ namespace UnityEngine
             foreach (Component c in source.components)
             {
                 if (c is Transform) continue;
-                copy.Attach((Component)Clone(c));
+                copy.Attach(c.Copy());
             }
             foreach (Transform child in source.transform.children) Clone(child.gameObject, t);
             return copy;
         }
-
-        private static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static object Clone(Component c) => memberwiseClone.Invoke(c, null);
     }
 
     public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        private Transform parentTransform;
 
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
-        public Transform parent => parentTransform;
+        public Transform parent { get; private set; }
 
         public Vector3 position
         {
@@ -323,8 +316,8 @@ namespace UnityEngine
             Vector3 p = position;
             Quaternion r = rotation;
             Vector3 s = lossyScale;
-            parentTransform?.children.Remove(this);
-            parentTransform = newParent;
+            parent?.children.Remove(this);
+            parent = newParent;
             newParent?.children.Add(this);
             if (worldPositionStays)
             {
