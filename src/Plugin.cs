@@ -557,12 +557,12 @@ namespace NewtsKitchen
             if (preserveSourceUpright.Value)
             {
                 Vector3 sourceFacing = source.forward;
-                Transform verticalFocus = source.parent ? source.parent.Find("Camera Focus") : null;
-                if (verticalFocus)
+                Transform cameraFocus = source.parent ? source.parent.Find("Camera Focus") : null;
+                if (cameraFocus)
                 {
                     // The source's facing is taken from the horizontal offset to its sibling
                     // Camera Focus when one exists, falling back to the model's forward.
-                    sourceFacing = verticalFocus.position - source.parent.position;
+                    sourceFacing = cameraFocus.position - source.parent.position;
                 }
                 sourceFacing.y = 0f;
                 // When the horizontal facing is almost zero, the signed angle has no direction, so
@@ -620,7 +620,7 @@ namespace NewtsKitchen
 
             // Every collider on the clone is disabled. When the statue should be
             // solid, each stone MeshCollider is recreated as a static world copy.
-            int solidHelpers = 0;
+            int stoneMeshColliders = 0;
             // The clone's own colliders are all disabled. Solid copies are created as unparented
             // world objects that use the lossy scale, so they match the scaled clone without
             // relying on a parent.
@@ -633,7 +633,7 @@ namespace NewtsKitchen
 
                 if (collider is MeshCollider mesh && mesh.sharedMesh)
                 {
-                    solidHelpers++;
+                    stoneMeshColliders++;
                     if (solidStatue.Value)
                     {
                         GameObject solid = new GameObject("NK_GrillingGoober_OriginalMeshCollider");
@@ -667,7 +667,7 @@ namespace NewtsKitchen
 
                 collider.enabled = false;
             }
-            Logger.LogInfo($"[NewtsKitchen] Source Newt stone MeshColliders={solidHelpers}; solid={solidStatue.Value}; interaction sphere is still a separate trigger.");
+            Logger.LogInfo($"[NewtsKitchen] Source Newt stone MeshColliders={stoneMeshColliders}; solid={solidStatue.Value}; interaction sphere is still a separate trigger.");
         }
 
         private static bool TryGetStoneBounds(Transform visual, out Bounds result)
@@ -852,25 +852,25 @@ namespace NewtsKitchen
             };
 
             Transform[] nodes = source.GetComponentsInChildren<Transform>(true);
-            Transform domain = null;
+            Transform pickupSystem = null;
             foreach (string name in exactSystemNames)
             {
                 // Exact names are tried in order, and a match counts only if it holds a particle
                 // system. Afterwards a partial name match is tried.
-                domain = nodes.FirstOrDefault(t => t && string.Equals(t.name, name,
+                pickupSystem = nodes.FirstOrDefault(t => t && string.Equals(t.name, name,
                     StringComparison.OrdinalIgnoreCase));
-                if (domain && domain.GetComponentsInChildren<ParticleSystem>(true).Length > 0)
+                if (pickupSystem && pickupSystem.GetComponentsInChildren<ParticleSystem>(true).Length > 0)
                     break;
-                domain = null;
+                pickupSystem = null;
             }
-            if (!domain)
+            if (!pickupSystem)
             {
-                domain = nodes.FirstOrDefault(t => t && (t.name.IndexOf("food", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                pickupSystem = nodes.FirstOrDefault(t => t && (t.name.IndexOf("food", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     t.name.IndexOf("meal", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     t.name.IndexOf("cook", StringComparison.OrdinalIgnoreCase) >= 0) &&
                     t.GetComponentsInChildren<ParticleSystem>(true).Length > 0);
             }
-            if (!domain)
+            if (!pickupSystem)
             {
                 string[] systemNames = nodes.Where(t => t && t.name.EndsWith("System", StringComparison.OrdinalIgnoreCase))
                     .Select(t => t.name).Distinct().ToArray();
@@ -878,15 +878,15 @@ namespace NewtsKitchen
                 return false;
             }
 
-            Transform actualLoopRoot = domain.Find("Loops");
-            if (!actualLoopRoot)
+            Transform loopsNode = pickupSystem.Find("Loops");
+            if (!loopsNode)
             {
-                actualLoopRoot = domain.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t && t.name == "Loops" &&
+                loopsNode = pickupSystem.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t && t.name == "Loops" &&
                     t.GetComponentsInChildren<ParticleSystem>(true).Length > 0);
             }
-            Transform clipboard = actualLoopRoot ? actualLoopRoot : domain;
+            Transform loopSource = loopsNode ? loopsNode : pickupSystem;
 
-            GameObject copy = Object.Instantiate(clipboard.gameObject, aura, false);
+            GameObject copy = Object.Instantiate(loopSource.gameObject, aura, false);
             copy.name = "NK_CookedPickupStyleLoops";
             copy.transform.localPosition = Vector3.zero;
             copy.transform.localRotation = Quaternion.identity;
@@ -958,13 +958,13 @@ namespace NewtsKitchen
                 started++;
             }
 
-            Logger.LogInfo($"[NewtsKitchen] Borrowed cooked pickup VFX: {domain.name}/{clipboard.name}, particleSystems={started}, scale=({foodAuraScaleXZ.Value},{foodAuraScaleY.Value},{foodAuraScaleXZ.Value}), anchor={aura.position}");
+            Logger.LogInfo($"[NewtsKitchen] Borrowed cooked pickup VFX: {pickupSystem.name}/{loopSource.name}, particleSystems={started}, scale=({foodAuraScaleXZ.Value},{foodAuraScaleY.Value},{foodAuraScaleXZ.Value}), anchor={aura.position}");
             // Returning false when nothing started makes the caller log that only the light
             // remains.
             return started > 0;
         }
 
-        private void TryPatchContextText(GameObject cook)
+        private void TryPatchContextText(GameObject station)
         {
             // Harmony patches a method for every instance, so one patch applied once covers the
             // station's type; the flag prevents stacking postfixes.
@@ -976,10 +976,10 @@ namespace NewtsKitchen
             contextPatchAttempted = true;
             try
             {
-                MethodInfo replacementMethod = typeof(Plugin).GetMethod(
+                MethodInfo postfixMethod = typeof(Plugin).GetMethod(
                     nameof(ContextTextPostfix), BindingFlags.Static | BindingFlags.NonPublic);
 
-                foreach (MonoBehaviour behaviour in cook.GetComponentsInChildren<MonoBehaviour>(true))
+                foreach (MonoBehaviour behaviour in station.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     if (!behaviour || !(behaviour is IInteractable))
                     {
@@ -999,7 +999,7 @@ namespace NewtsKitchen
                     }
 
                     contextHarmony.Patch(contextMethod,
-                        postfix: new HarmonyMethod(replacementMethod));
+                        postfix: new HarmonyMethod(postfixMethod));
                     Logger.LogInfo($"[NewtsKitchen] Dynamic Lunar price prompt attached to {contextMethod.DeclaringType.FullName}");
                     return;
                 }
@@ -1014,10 +1014,10 @@ namespace NewtsKitchen
 
         private static void ContextTextPostfix(object __instance, ref string __result)
         {
-            Component instance = __instance as Component;
+            Component station = __instance as Component;
             // The patched method belongs to a shared type, so every other station of that type
             // keeps its normal prompt.
-            if (!instance || !IsBazaar() || !instance.GetComponent<KitchenMarker>())
+            if (!station || !IsBazaar() || !station.GetComponent<KitchenMarker>())
             {
                 return;
             }
