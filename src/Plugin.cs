@@ -192,7 +192,7 @@ namespace NewtsKitchen
             On.RoR2.MealPrepController.BeginCookingServer += InterceptCooking;
             SceneManager.sceneLoaded += OnSceneLoaded;
             StartCoroutine(BootstrapExistingScene());
-            Logger.LogInfo("[NewtsKitchen] v0.1.13 loaded. Waiting for Bazaar / Alloyed Collective.");
+            Logger.LogInfo($"{Prefix}v{VERSION} loaded. Waiting for Bazaar / Alloyed Collective.");
         }
 
         private void OnDestroy()
@@ -524,7 +524,7 @@ namespace NewtsKitchen
             // fixed anchor and skipping any copy already under the station.
             Transform source = null;
             float best = Mathf.Infinity;
-            UnityEngine.Vector3 anchor = new Vector3(-57.26f, -25.07f, -0.92f);
+            Vector3 anchor = new Vector3(-57.26f, -25.07f, -0.92f);
             foreach (Transform candidate in FindObjectsOfType<Transform>(true))
             {
                 if (!candidate || candidate.name != "mdlNewtStatue" || candidate.IsChildOf(parent) ||
@@ -552,7 +552,7 @@ namespace NewtsKitchen
             visual.name = "NK_StoneGooberVisual";
             // The scale is clamped to the range 0.1–3, so 1.32 gives 1.32× the source's local
             // scale.
-            visual.transform.localScale = source.localScale * Mathf.Clamp(statueScale.Value, 0.100f, 3.000f);
+            visual.transform.localScale = source.localScale * Mathf.Clamp(statueScale.Value, 0.1f, 3f);
             visual.transform.position = parent.position + Vector3.up * statueHeight.Value;
             if (preserveSourceUpright.Value)
             {
@@ -891,9 +891,9 @@ namespace NewtsKitchen
             copy.transform.localPosition = Vector3.zero;
             copy.transform.localRotation = Quaternion.identity;
             copy.transform.localScale = new Vector3(
-                Mathf.Clamp(foodAuraScaleXZ.Value, 0.100f, 10.000f),
-                Mathf.Clamp(foodAuraScaleY.Value, 0.100f, 10.000f),
-                Mathf.Clamp(foodAuraScaleXZ.Value, 0.100f, 10.000f));
+                Mathf.Clamp(foodAuraScaleXZ.Value, 0.1f, 10f),
+                Mathf.Clamp(foodAuraScaleY.Value, 0.1f, 10f),
+                Mathf.Clamp(foodAuraScaleXZ.Value, 0.1f, 10f));
 
             foreach (MonoBehaviour script in copy.GetComponentsInChildren<MonoBehaviour>(true))
             {
@@ -1121,7 +1121,7 @@ namespace NewtsKitchen
             {
                 // Coins are unsigned, so the price is compared through ulong; a player without a
                 // NetworkUser can never afford a cook.
-                return user.lunarCoins >= (ulong)(long)price;
+                return user.lunarCoins >= (ulong)price;
             }
             return false;
         }
@@ -1139,7 +1139,7 @@ namespace NewtsKitchen
             {
                 if (verbose.Value)
                 {
-                    Logger.LogInfo($"{Prefix}" +
+                    Logger.LogInfo(Prefix +
                         (NetworkServer.active || hasHostKitchenState
                             ? $"Denied cooking menu: shared limit {completedCooks}/{GetSharedCookingLimit()} reached."
                             : "Cooking menu waiting for server state."));
@@ -1411,7 +1411,6 @@ namespace NewtsKitchen
             // same velocity.
             for (int i = 0; i < Mathf.Clamp(amount, 1, 30); i++)
             {
-                Vector3 position = origin;
                 Vector3 launchVelocity = Vector3.up * outputUpSpeed.Value +
                     forward * outputForwardSpeed.Value;
 
@@ -1422,9 +1421,9 @@ namespace NewtsKitchen
                 PickupDropletController.CreatePickupDroplet(new GenericPickupController.CreatePickupInfo
                 {
                     pickup = result,
-                    position = position,
+                    position = origin,
                     rotation = Quaternion.identity
-                }, position, launchVelocity);
+                }, origin, launchVelocity);
             }
 
             if (verbose.Value)
