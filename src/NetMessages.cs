@@ -22,8 +22,8 @@ namespace NewtsKitchen
         public KitchenStateSync() { }
 
         /// <summary>
-        /// Argument order differs from nothing else, but callers must pass completed cooks before
-        /// the limit; both are ints, so a swap compiles silently.
+        /// Callers must pass completed cooks before the limit; both are ints, so a swap compiles
+        /// silently.
         /// </summary>
         public KitchenStateSync(NetworkInstanceId id, int completedCooks, int limit, int price)
         {
